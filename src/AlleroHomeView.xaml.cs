@@ -288,7 +288,7 @@ public partial class AlleroHomeView : UserControl
         SubItem? sub = await GetSub();
         // SetHasSub runs before the fetch, so the page switch does not wait on the network. If
         // FetchSubInfo returns null, the previous expiry and traffic lines stay.
-        SetHasSub(sub != null);
+        SetHasSub(sub != null || _servers.Count > 0);
         if (sub == null)
         {
             txtSubTitle.Text = "Вейра";
