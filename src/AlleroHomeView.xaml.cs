@@ -55,6 +55,7 @@ public partial class AlleroHomeView : UserControl
     private DateTime _connectedAt;
     private SpeedtestService? _speedtest;
     private bool _pingRetryPlanned;
+    private bool _pingLoading;
     private Task? _pingTask;
     private DispatcherTimer? _toastTimer;
 
@@ -451,10 +452,20 @@ public partial class AlleroHomeView : UserControl
 
     private async Task TestPing()
     {
-        // One ping run at a time.
-        if (_pingTask is { IsCompleted: false })
+        // One ping run at a time. _pingLoading covers the profile load, whose await would otherwise
+        // let a second call past this check.
+        if (_pingLoading || _pingTask is { IsCompleted: false })
             return;
-        List<ProfileItem>? profiles = await AppManager.Instance.ProfileItems("");
+        _pingLoading = true;
+        List<ProfileItem>? profiles;
+        try
+        {
+            profiles = await AppManager.Instance.ProfileItems("");
+        }
+        finally
+        {
+            _pingLoading = false;
+        }
         if (profiles == null || profiles.Count == 0)
             return;
         foreach (AlleroServerItem item in _servers)
@@ -475,14 +486,17 @@ public partial class AlleroHomeView : UserControl
             return;
         if (!int.TryParse(result.Delay.Trim(), out int delay))
             return;
-        // The first zero or negative delay schedules one retry after 8 s and is not recorded.
-        // _pingRetryPlanned is never reset, so later zero results show "нет ответа".
+        // The first zero or negative delay schedules one retry, 8 s on and after the run ends, and
+        // is not recorded. _pingRetryPlanned is never reset, so later zero results show "нет ответа".
         if (delay <= 0 && !_pingRetryPlanned)
         {
             _pingRetryPlanned = true;
             Dispatcher.InvokeAsync(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(8));
+                // TestPing turns a call away while a run is going, so the retry waits for it to end.
+                while (_pingTask is { IsCompleted: false })
+                    await Task.WhenAny(_pingTask);
                 await TestPing();
             });
             return;
