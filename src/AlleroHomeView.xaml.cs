@@ -723,7 +723,7 @@ public partial class AlleroHomeView : UserControl
             new DoubleAnimation(0.85, 0, period) { BeginTime = delay, RepeatBehavior = RepeatBehavior.Forever });
     }
 
-    // === 1. Комета на кольце ===
+    // === Комета на кольце ===
 
     private static readonly Color[] EmberColors =
     {
@@ -793,7 +793,7 @@ public partial class AlleroHomeView : UserControl
         };
     }
 
-    // === 2. Искры ===
+    // === Искры ===
 
     private sealed class Ember
     {
@@ -957,7 +957,7 @@ public partial class AlleroHomeView : UserControl
         }
     }
 
-    // === 3. Пульс свечения позади + смена облака ===
+    // === Пульс свечения позади + смена облака ===
 
     private void AnimateGlow(bool on)
     {
