@@ -906,8 +906,7 @@ public partial class AlleroHomeView : UserControl
         {
             // The spawn chance is dt × 22, about 22 sparks per second at any frame rate. At 60
             // fps, dt ≈ 0.0167 gives a 37% chance per frame.
-            int toSpawn = _rnd.NextDouble() < dt * 22 ? 1 : 0;
-            for (int i = 0; i < toSpawn; i++)
+            if (_rnd.NextDouble() < dt * 22)
             {
                 // The welcome page spawns only rising sparks from below the bottom edge. The main
                 // page sends 70% that way and 30% from a 118 px radius around the button.
@@ -981,10 +980,9 @@ public partial class AlleroHomeView : UserControl
         text = AlleroCountries.Humanize(text);
         txtToast.Text = text;
         toast.Visibility = Visibility.Visible;
-        CubicEase ease = new() { EasingMode = EasingMode.EaseOut };
         toast.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(220)));
         toastShift.BeginAnimation(TranslateTransform.YProperty,
-            new DoubleAnimation(20, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = ease });
+            new DoubleAnimation(20, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         // A new toast stops the old timer and gets its full time.
         _toastTimer?.Stop();
         // Display time grows with length, clamped to 3–7 s. For example, 20 chars → 3.3 s, 5 chars
